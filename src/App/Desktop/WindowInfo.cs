@@ -7,9 +7,9 @@ public sealed record WindowInfo(string Process, bool IsGame, string Name, bool I
 {
     /// <summary>
     /// Pid and Window stay 0 here. Records compare every property, so an instance with empty
-    /// strings and false flags but a nonzero Pid or Window is not equal to Empty.
+    /// strings and false flags but a nonzero Pid or Window is not equal to None.
     /// </summary>
-    public static readonly WindowInfo Empty = new(string.Empty, false, string.Empty, false, false);
+    public static readonly WindowInfo None = new(string.Empty, false, string.Empty, false, false);
 
     public uint Pid { get; init; }
 

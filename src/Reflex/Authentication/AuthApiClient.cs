@@ -76,7 +76,7 @@ public sealed class AuthApiClient : IDisposable
 
     /// <summary>Extends the signed-in account's own license.</summary>
     public Task<ApiOutcome> RedeemAsync(
-        string licenseKey, string deviceId, string refreshToken, string? username, string? password,
+        string licenseKey, string deviceId, string? refreshToken, string? username = null, string? password = null,
         CancellationToken ct = default)
         => PostAsync("v1/account/redeem",
             new RedeemBody(licenseKey, deviceId, refreshToken, username, password), ct);

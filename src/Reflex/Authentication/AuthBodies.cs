@@ -44,3 +44,44 @@ public sealed record BadgeBody(
     string? Color = null,
     string? Color2 = null,
     string? Icon = null);
+
+public sealed record RegisterBody(
+    string Username,
+    string Email,
+    string Password,
+    string LicenseKey,
+    string DeviceId,
+    string Version);
+
+public sealed record LoginBody(
+    string Username,
+    string Password,
+    string DeviceId,
+    string Version);
+
+public sealed record RefreshBody(
+    string RefreshToken,
+    string DeviceId,
+    string Version);
+
+public sealed record LogoutBody(string RefreshToken);
+
+public sealed record ChangePasswordBody(
+    string RefreshToken,
+    string DeviceId,
+    string CurrentPassword,
+    string NewPassword);
+
+public sealed record SessionBody(
+    string RefreshToken,
+    string DeviceId);
+
+/// <summary>
+/// The server's answer to the account calls. Token and RefreshToken come only with Ok.
+/// </summary>
+public sealed record AuthResponseBody(
+    bool Ok,
+    string? Code,
+    string? Message,
+    string? Token,
+    string? RefreshToken);

@@ -9,11 +9,13 @@ namespace Reflex.Authentication;
 public static class AuthConfig
 {
     /// <summary>
-    /// The trailing slash must stay. Without it, relative paths such as "v1/..." and
+    /// The environment variable AUTH_SERVER_URL when set, else the built-in address. The trailing
+    /// slash must stay. Without it, relative paths such as "v1/..." and
     /// "forgot-password/" would replace the last path segment instead of appending. Every request
     /// is refused unless this address passes IsServerUrlAllowed.
     /// </summary>
-    public static Uri ServerUrl { get; } = new("https://reflex-server.example/");
+    public static Uri ServerUrl { get; } =
+        new(Environment.GetEnvironmentVariable("AUTH_SERVER_URL") is { Length: > 0 } url ? url : "https://reflex-server.example/");
 
     // Where the login's "Forgot password?" link opens — the site's own recovery page.
     public static Uri ForgotPasswordUrl => new(ServerUrl, "forgot-password/");

@@ -21,8 +21,8 @@ public sealed record StoredSession(string RefreshToken, string Token, string? Us
 /// </summary>
 public sealed class SessionStore
 {
-    private readonly string _path = Path.Combine(AppStorage.Root, "accounts.dat");
-    private readonly string _oldPath = Path.Combine(AppStorage.Root, "session.dat");
+    private readonly string _path = Path.Combine(AppPaths.Root, "accounts.dat");
+    private readonly string _oldPath = Path.Combine(AppPaths.Root, "session.dat");
     private readonly object _gate = new();
 
     /// <summary>How many accounts this install keeps. Small on purpose: this is convenience, not an archive.</summary>
@@ -186,7 +186,7 @@ public sealed class SessionStore
     {
         try
         {
-            Directory.CreateDirectory(AppStorage.Root);
+            Directory.CreateDirectory(AppPaths.Root);
 
             // An empty list is stored as no file at all, which Read treats as nobody signed in.
             if (list.Count == 0)

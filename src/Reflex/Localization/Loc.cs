@@ -8,7 +8,7 @@ namespace Reflex.Localization;
 
 public sealed record LanguageInfo(string Id, string Code, string NativeName, string EnglishName);
 
-public static class Loc
+public static partial class Loc
 {
     public const string Automatic = "auto";
 

@@ -40,7 +40,7 @@ public readonly record struct InputBinding(InputKind Kind, int Code)
 
     /// <summary>The friendly label shown for this binding.</summary>
     [JsonIgnore]
-    public string DisplayName => InputLabels.Of(this);
+    public string DisplayName => InputLabels.ToDisplayText(this);
 
     /// <summary>
     /// This replaces the generated record listing, so interpolation and default list display show

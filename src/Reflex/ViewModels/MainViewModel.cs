@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime;
 using System.Windows;
 using System.Windows.Input;
@@ -8,6 +9,11 @@ using CommunityToolkit.Mvvm.Input;
 using App.Desktop;
 
 namespace Reflex.ViewModels;
+
+public sealed partial class MainViewModel : ObservableObject {
+    /// <summary>Opens <paramref name="url"/> in the default browser.</summary>
+    public static void Open(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+}
 
 public sealed partial class AutopilotModeOption(string key, string title, string hint, ICommand pick) : ObservableObject {
     public string Key { get; } = key;

@@ -1,0 +1,10 @@
+namespace Reflex.Models;
+
+/// <summary>How a notice is shown.</summary>
+public enum NoticeLevel
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}

@@ -77,10 +77,10 @@ public static class LocRefresh
         }
     }
 
-    // Only observable objects whose namespace starts with "Pulse." count as view-models.
+    // Only observable objects whose namespace starts with "Reflex." count as view-models.
     private static bool IsViewModel(object? value)
     {
         return value is INotifyPropertyChanged
-            && value.GetType().Namespace?.StartsWith("Pulse.", StringComparison.Ordinal) == true;
+            && value.GetType().Namespace?.StartsWith("Reflex.", StringComparison.Ordinal) == true;
     }
 }

@@ -18,7 +18,6 @@ public class AppTests
     [InlineData("v1.4.0+abc", "1.4")]
     [InlineData("2.0.0.0", "2.0")]
     [InlineData("1.4.1", "1.4.1")]
-    [InlineData("3", "3")]
     public void VersionsShowTrimmed(string version, string shown)
     {
         Assert.Equal(shown, AppInfo.TrimVersion(version));

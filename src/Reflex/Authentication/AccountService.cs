@@ -102,9 +102,9 @@ public sealed class AccountService : IDisposable
         // stored token is the one case that still lets the app open.
         if (fromServer.IsRejection)
         {
-            // A rejection from the server wins over any locally valid token: the saved session is
-            // dropped and no offline fallback is tried.
-            _store.Clear();
+            // A rejection from the server wins over any locally valid token: this account's saved
+            // session is dropped and no offline fallback is tried.
+            _store.Remove(stored.Username ?? "");
             return fromServer;
         }
 
@@ -242,7 +242,12 @@ public sealed class AccountService : IDisposable
         if (_verifier.Verify(o.Token!, _deviceId, DateTime.UtcNow) is not { } p) return;
 
         var session = new LicenseSession(p.Username, p.AccountExpiresUtc, p.ExpiresUtc, false);
-        lock (_gate) _current = session;
+        lock (_gate)
+        {
+            // Signed out or switched while the request was in flight: the answer is stale.
+            if (_refreshToken != tok) return;
+            _current = session;
+        }
         // The new signed token is stored next to the unchanged refresh token, so a later offline
         // resume checks the latest one.
         if (_remember) _store.Save(new StoredSession(tok, o.Token!, p.Username));
@@ -520,7 +525,7 @@ public sealed class AccountService : IDisposable
                     _verifier.Verify(o.Token!, _deviceId, DateTime.UtcNow) is { } p)
                 {
                     var session = new LicenseSession(p.Username, p.AccountExpiresUtc, p.ExpiresUtc, false);
-                    lock (_gate) _current = session;
+                    lock (_gate) { ct.ThrowIfCancellationRequested(); _current = session; }
                     // Keeps the stored token fresh so the offline window on the next start counts
                     // from the latest token.
                     if (_remember) _store.Save(new StoredSession(refreshToken, o.Token!, p.Username));
@@ -531,9 +536,9 @@ public sealed class AccountService : IDisposable
                 var verdict = new AuthResult(o.Code, o.Message);
                 if (verdict.IsRejection)
                 {
-                    // The saved session is cleared before Revoke, so a handler reacting to the
-                    // event already sees no session to resume.
-                    _store.Clear();
+                    // This account's saved session is removed before Revoke, so a handler reacting
+                    // to the event already sees no session of it to resume.
+                    if (Current?.Username is { } name) _store.Remove(name);
                     Revoke(o.Message ?? Reflex.Localization.Loc.T("accountservice.your_account_is_no_longer"));
                     return;
                 }
@@ -551,9 +556,9 @@ public sealed class AccountService : IDisposable
                     if (!cur.IsOffline)
                     {
                         var degraded = cur with { IsOffline = true };
-                        // This sets _current without checking whether the session was replaced
-                        // after Current was read.
-                        lock (_gate) _current = degraded;
+                        // Begin and End cancel ct under the same lock, so a session replaced after
+                        // Current was read is left alone.
+                        lock (_gate) { ct.ThrowIfCancellationRequested(); _current = degraded; }
                         SessionUpdated?.Invoke(degraded);
                     }
                 }

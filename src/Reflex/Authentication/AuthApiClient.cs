@@ -81,9 +81,14 @@ public sealed class AuthApiClient : IDisposable
         => PostAsync("v1/account/redeem",
             new RedeemBody(licenseKey, deviceId, refreshToken, username, password), ct);
 
-    /// <summary>One-time code to link a Discord account, or null when the server isn't reachable.</summary>
+    /// <summary>One-time code to link a Discord account, or null when the server isn't reachable or allowed.</summary>
     public async Task<DiscordCodeBody?> GetDiscordCodeAsync(string refreshToken, string deviceId, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return null;
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync(
@@ -151,6 +156,11 @@ public sealed class AuthApiClient : IDisposable
     // failure yields null rather than a message.
     public async Task<BadgeBody[]?> SendProgressAsync(ProgressBody body, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return null;
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync("v1/account/progress", body, ct).ConfigureAwait(false);
@@ -197,6 +207,12 @@ public sealed class AuthApiClient : IDisposable
     private async Task<ProfileUpdateBody> PostProfileAsync<TBody>(
         string path, TBody body, CancellationToken ct)
     {
+        // The same refusal as PostAsync: the session goes nowhere but an allowed address.
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return new ProfileUpdateBody(false, "server_error", Loc.T("authapiclient.the_login_server_address_is"), null);
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync(path, body, ct).ConfigureAwait(false);
@@ -231,13 +247,18 @@ public sealed class AuthApiClient : IDisposable
     }
 
     /// <summary>Fetches an uploaded avatar PNG from a server-served <paramref name="avatarUrl"/>.
-    /// Any failure — refused path, transport error, oversized body — yields null.</summary>
+    /// Any failure — refused path or server address, transport error, oversized body — yields null.</summary>
     public async Task<byte[]?> GetAvatarAsync(string avatarUrl, CancellationToken ct = default)
     {
         // Refuse anything outside "/v1/avatars/" so a tampered entry can't make us GET an arbitrary path/host.
         if (!avatarUrl.StartsWith("/v1/avatars/", StringComparison.Ordinal) || avatarUrl.Length > 80)
         {
             // URLs longer than 80 characters are refused too, before any request is made.
+            return null;
+        }
+
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
             return null;
         }
 
@@ -264,10 +285,15 @@ public sealed class AuthApiClient : IDisposable
         }
     }
 
-    /// <summary>Public list of recorded supporters (no auth), or an empty array on
-    /// transport/parse failure.</summary>
+    /// <summary>Public list of recorded supporters (no auth), or an empty array on a refused
+    /// server address or transport/parse failure.</summary>
     public async Task<string[]> GetSupportersAsync(CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return Array.Empty<string>();
+        }
+
         try
         {
             var body = await _http.GetFromJsonAsync<SupportersBody>("v1/supporters", ct).ConfigureAwait(false);
@@ -284,6 +310,11 @@ public sealed class AuthApiClient : IDisposable
     /// <summary>The community set feed, or null on failure.</summary>
     public async Task<CommunitySetBody[]?> GetCommunityAsync(CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return null;
+        }
+
         try
         {
             // GetFromJsonAsync throws HttpRequestException on a non-2xx status, so an error reply
@@ -299,6 +330,11 @@ public sealed class AuthApiClient : IDisposable
     /// <summary>The signed-in user's own submissions, or null on failure.</summary>
     public async Task<MySubmissionBody[]?> GetMySubmissionsAsync(string refreshToken, string deviceId, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return null;
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync(
@@ -318,6 +354,11 @@ public sealed class AuthApiClient : IDisposable
     /// the caller only needs the raw server message.</summary>
     public async Task<(bool Ok, string Message)> SubmitCommunityAsync(CommunitySubmitBody body, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return (false, Loc.T("authapiclient.the_login_server_address_is"));
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync("v1/community", body, ct).ConfigureAwait(false);
@@ -347,6 +388,11 @@ public sealed class AuthApiClient : IDisposable
     /// <summary>Fire-and-forget install count; failures are ignored entirely.</summary>
     public async Task CountCommunityInstallAsync(int id, string refreshToken, string deviceId, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return;
+        }
+
         try
         {
             // The reply is disposed unread and its status ignored, so a refused count looks the
@@ -359,11 +405,16 @@ public sealed class AuthApiClient : IDisposable
         }
     }
 
-    /// <summary>Like/unlike a set, signed in. Null on transport failure; on a rejected
+    /// <summary>Like/unlike a set, signed in. Null on transport failure or a refused server address; on a rejected
     /// action the result comes back false with the server's own message.</summary>
     public async Task<CommunityLikeResultBody?> LikeCommunityAsync(
         int id, bool like, string refreshToken, string deviceId, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return null;
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync(
@@ -392,6 +443,11 @@ public sealed class AuthApiClient : IDisposable
     /// empty array, so "couldn't tell" isn't mistaken for "you've liked nothing".</summary>
     public async Task<int[]?> GetLikedCommunityAsync(string refreshToken, string deviceId, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return null;
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync(
@@ -414,6 +470,11 @@ public sealed class AuthApiClient : IDisposable
     public async Task<(bool Ok, string Message)> WithdrawCommunityAsync(
         int id, string refreshToken, string deviceId, CancellationToken ct = default)
     {
+        if (!AuthConfig.IsServerUrlAllowed(AuthConfig.ServerUrl))
+        {
+            return (false, Loc.T("authapiclient.the_login_server_address_is"));
+        }
+
         try
         {
             using var response = await _http.PostAsJsonAsync(

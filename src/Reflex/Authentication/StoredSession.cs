@@ -147,8 +147,12 @@ public sealed class SessionStore
                 // The old file held one session. A blank refresh token carries over as no
                 // accounts.
                 var migrated = string.IsNullOrWhiteSpace(old?.RefreshToken) ? [] : new List<StoredSession> { old! };
-                // The new file is written first so that the next Read takes the new path.
-                Write(migrated);
+                // The new file is written first so that the next Read takes the new path. The old
+                // file stays until that write has succeeded.
+                if (!Write(migrated))
+                {
+                    return migrated;
+                }
 
                 try
                 {
@@ -172,7 +176,7 @@ public sealed class SessionStore
         {
             try
             {
-                File.Delete(_path);
+                File.Delete(File.Exists(_path) ? _path : _oldPath);
             }
             catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException)
             {
@@ -182,7 +186,8 @@ public sealed class SessionStore
         }
     }
 
-    private void Write(List<StoredSession> list)
+    /// <summary>False when the file could not be written.</summary>
+    private bool Write(List<StoredSession> list)
     {
         try
         {
@@ -193,7 +198,7 @@ public sealed class SessionStore
             {
                 File.Delete(_path);
 
-                return;
+                return true;
             }
 
             var sealedBytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(list), Entropy, DataProtectionScope.CurrentUser);
@@ -203,9 +208,12 @@ public sealed class SessionStore
             var temp = _path + ".tmp";
             File.WriteAllBytes(temp, sealedBytes);
             File.Move(temp, _path, true);
+
+            return true;
         }
         catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException)
         {
+            return false;
         }
     }
 }

@@ -54,9 +54,10 @@ public static class ForegroundApp
     private static readonly int OwnPid = Environment.ProcessId;
     private static readonly object IdentityGate = new();
     private static readonly object GameGate = new();
+    private static readonly object NameGate = new();
 
     /// <summary>
-    /// Cache for GetForegroundName, keyed by the last foreground window handle.
+    /// Cache for GetForegroundName, keyed by the last foreground window handle, guarded by NameGate.
     /// </summary>
     private static nint LastNameWindow;
     private static bool LastNameAllowed;
@@ -162,41 +163,44 @@ public static class ForegroundApp
             window = NativeMethods.GetForegroundWindow();
             if (window == IntPtr.Zero)
                 return null;
-            // On a cache hit the name is returned only if it was allowed.
-            if (window == LastNameWindow)
-                return LastNameAllowed ? LastName : null;
-
-            NativeMethods.GetWindowThreadProcessId(window, out pid);
-            name = StringTable.GetCachedString63();
-            if (pid != 0 && pid != OwnPid)
+            lock (NameGate)
             {
-                try
+                // On a cache hit the name is returned only if it was allowed.
+                if (window == LastNameWindow)
+                    return LastNameAllowed ? LastName : null;
+
+                NativeMethods.GetWindowThreadProcessId(window, out pid);
+                name = StringTable.GetCachedString63();
+                if (pid != 0 && pid != OwnPid)
                 {
-                    using var process = Process.GetProcessById((int)pid);
-                    name = process.ProcessName;
+                    try
+                    {
+                        using var process = Process.GetProcessById((int)pid);
+                        name = process.ProcessName;
+                    }
+                    catch { }
                 }
-                catch { }
+                // Listed example names are always allowed. Any other name is allowed only if it is in
+                // neither of the other sets, is not the shell window, and is a caption-less window
+                // covering its whole monitor. An empty name is never allowed.
+                programId = name.Length > 0
+                    && (ExampleApps.Contains(name) || (!ChromeApps.Contains(name) && !ShellApps.Contains(name)
+                        && window != NativeMethods.GetShellWindow() && CoversMonitor(window)));
+                LastNameWindow = window;
+                LastNameAllowed = programId;
+
+                // Permission was decided on the raw process name, and only the returned name is
+                // normalised. These comparisons are case-sensitive, unlike the sets.
+                if (name.StartsWith(StringTable.GetCachedString143(), StringComparison.OrdinalIgnoreCase) || name == StringTable.GetCachedString142())
+                    LastName = StringTable.GetCachedString143();
+                else if (name == StringTable.GetCachedString144() || name == StringTable.GetCachedString145())
+                    LastName = StringTable.GetCachedString146();
+                else
+                    LastName = name;
+
+                // LastName is stored even when the name is not allowed.
+                return programId ? LastName : null;
             }
-            // Listed example names are always allowed. Any other name is allowed only if it is in
-            // neither of the other sets, is not the shell window, and is a caption-less window
-            // covering its whole monitor. An empty name is never allowed.
-            programId = name.Length > 0
-                && (ExampleApps.Contains(name) || (!ChromeApps.Contains(name) && !ShellApps.Contains(name)
-                    && window != NativeMethods.GetShellWindow() && CoversMonitor(window)));
-            LastNameWindow = window;
-            LastNameAllowed = programId;
-
-            // Permission was decided on the raw process name, and only the returned name is
-            // normalised. These comparisons are case-sensitive, unlike the sets.
-            if (name.StartsWith(StringTable.GetCachedString143(), StringComparison.OrdinalIgnoreCase) || name == StringTable.GetCachedString142())
-                LastName = StringTable.GetCachedString143();
-            else if (name == StringTable.GetCachedString144() || name == StringTable.GetCachedString145())
-                LastName = StringTable.GetCachedString146();
-            else
-                LastName = name;
-
-            // LastName is stored even when the name is not allowed.
-            return programId ? LastName : null;
         }
         catch
         {

@@ -108,7 +108,8 @@ internal sealed class ScreenGrabber : IDisposable
         // Negative height makes the bitmap top-down, so row offsets match PixelBuffer indexing.
         var header = new BitmapInfoHeader
         {
-            Size = Marshal.SizeOf<BitmapInfoHeader>(),
+            // The header's own 40 bytes; Reserved stands for the colour table that follows it.
+            Size = 40,
             Width = width,
             Height = -height,
             Planes = 1,

@@ -18,6 +18,11 @@ public static class ThemeManager
     private static readonly string[] Extra = ["Buttons", "Toggle", "Badges", "Controls"];
 
     /// <summary>
+    /// The dictionaries the last call merged, taken out again by the next.
+    /// </summary>
+    private static ResourceDictionary[] Applied = [];
+
+    /// <summary>
     /// Applies the catalog theme stored under <paramref name="themeId"/>.
     /// </summary>
     public static void ApplyTheme(Application app, string themeId)
@@ -37,9 +42,12 @@ public static class ThemeManager
         {
             // a bad palette keeps the defaults
         }
-        // Earlier merged dictionaries are left in place. The style dictionaries go in after the
-        // base, so they win for any key both define.
+        // The previous theme's dictionaries are replaced; any others stay. The style dictionaries go
+        // in after the base, so they win for any key both define.
         Collection<ResourceDictionary> assets = app.Resources.MergedDictionaries;
+        foreach (ResourceDictionary old in Applied)
+            assets.Remove(old);
+        int first = assets.Count;
         assets.Add(file);
         foreach (string file2 in Extra)
         {
@@ -48,6 +56,7 @@ public static class ThemeManager
                 Source = new Uri("/Reflex;component/Themes/" + file2 + ".xaml", UriKind.Relative)
             });
         }
+        Applied = [.. assets.Skip(first)];
     }
 
     /// <summary>

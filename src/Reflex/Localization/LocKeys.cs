@@ -22,6 +22,8 @@ public static partial class Loc
         public const string InputMouseOther = "input.mouse_other";
         /// <summary>Takes {digit}.</summary>
         public const string InputNumPadFormat = "input.numpad_format";
+        /// <summary>Takes {number}, 1 to 24.</summary>
+        public const string InputFunctionKeyFormat = "input.function_key_format";
 
         public const string InputKeyBackspace = "Backspace";
         public const string InputKeyTab = "Tab";
@@ -66,8 +68,6 @@ public static partial class Loc
         public const string InputKeyOemRightBracket = "]";
         public const string InputKeyOemQuote = "'";
 
-        /// <summary>F1 to F24 are this prefix and the number.</summary>
-        public const string InputFunctionKeyFormat = "F";
         public const string InputNumPadPrefix = "Num ";
         public const string InputAliasEscape = "Escape";
         public const string InputAliasEnter = "Return";

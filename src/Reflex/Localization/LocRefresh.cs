@@ -23,7 +23,8 @@ public static class LocRefresh
         // override Equals.
         var seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
         var queue = new Queue<(object Item, int Depth)>();
-        queue.Enqueue((root!, 0));
+        if (root is not null)
+            queue.Enqueue((root, 0));
         while (queue.Count > 0)
         {
             var (item, depth) = queue.Dequeue();

@@ -1,17 +1,9 @@
-# nullable enable
-
-using System;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Forms;
 using Reflex;
 using Reflex.Authentication;
 using Reflex.Models;
@@ -19,81 +11,10 @@ using Resources;
 
 namespace App.Desktop;
 
-#region File: Modules/IO/Daemon/NotifyIcon.cs
-
-public sealed class TrayIcon : IDisposable 
-{
-    private readonly NotifyIcon notifyIcon;
-    
-    public event Action? OpenRequested;
-    
-    public event Action? StopRequested;
-    
-    public event Action? QuitRequested;
-    
-    public TrayIcon () 
-    {
-        notifyIcon = new NotifyIcon
-                     {
-                         Text = StringTable.GetCachedString77 (),
-                         Visible = true
-                     };
-        
-        // A missing or unreadable icon resource leaves the tray entry without a custom icon rather
-        // than failing construction.
-        try 
-        {
-            var iconStream = System.Windows.Application.GetResourceStream (new Uri (StringTable.GetCachedString132 ()))
-                             ?.Stream;
-            
-            if (iconStream != null) 
-            {
-                using (iconStream) 
-                    notifyIcon.Icon = new Icon (iconStream);
-                
-            }
-        }
-        catch { }
-        
-        var menu = new ContextMenuStrip ();
-        menu.Items.Add (StringTable.GetCachedString133 (), null, OnOpenClick);
-        menu.Items.Add (StringTable.GetCachedString134 (), null, OnStopClick);
-        menu.Items.Add (new ToolStripSeparator ());
-        menu.Items.Add (StringTable.GetCachedString135 (), null, OnQuitClick);
-        notifyIcon.ContextMenuStrip = menu;
-        notifyIcon.DoubleClick += OnDoubleClick;
-    }
-    
-    public void ShowBalloon (string message) 
-    {
-        try { notifyIcon.ShowBalloonTip (3000, StringTable.GetCachedString77 (), message, ToolTipIcon.None); }
-        catch { }
-    }
-    
-    public void Dispose () 
-    {
-        // Hiding first removes the icon from the tray at once, instead of leaving it until the
-        // mouse passes over it.
-        notifyIcon.Visible = false;
-        notifyIcon.Dispose ();
-    }
-    
-    private void OnOpenClick (object? sender, EventArgs e) => OpenRequested?.Invoke ();
-    private void OnStopClick (object? sender, EventArgs e) => StopRequested?.Invoke ();
-    private void OnQuitClick (object? sender, EventArgs e) => QuitRequested?.Invoke ();
-    private void OnDoubleClick (object? sender, EventArgs e) => OpenRequested?.Invoke ();
-}
-#endregion
-
-#region File: Reflex/ProcessResult.cs
-
 /// <summary>
 /// Error is set only when Ok is false.
 /// </summary>
 public sealed record UpdateResult (bool Ok, string? Error = null);
-#endregion
-
-#region File: Reflex/Updater.cs
 
 public sealed class SelfUpdater : IDisposable 
 {
@@ -170,9 +91,7 @@ public sealed class SelfUpdater : IDisposable
                 // zero, no progress is reported.
                 var totalBytes = response.Content.Headers.ContentLength ?? release.Size;
                 
-                await using 
-                (
-                    var source = await response.Content.ReadAsStreamAsync (cancellationToken))
+                await using (var source = await response.Content.ReadAsStreamAsync (cancellationToken))
                 await using (var target = new FileStream (tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
                 {
                     var buffer = new byte[81920];
@@ -285,4 +204,3 @@ public sealed class SelfUpdater : IDisposable
     
     public void Dispose () => httpClient.Dispose ();
 }
-#endregion

@@ -1,11 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-
 namespace Reflex.Authentication;
 
 public sealed record DiscordCodeBody(bool Ok, string? Code, string? Message, string? LinkCode, DateTime? ExpiresUtc);

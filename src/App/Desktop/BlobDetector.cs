@@ -5,8 +5,7 @@ namespace App.Desktop;
 public static class BlobDetector
 {
     /// <summary>
-    /// The detection code below tests these bits by their literal values: 3 is target or secondary
-    /// hue, 12 is neutral or dark, and 48 is saturated or bright.
+    /// The bits ClassifyPixels sets in PixelBuffer.Flags, one byte per pixel.
     /// </summary>
     public const byte FlagTargetHue = 1;
     public const byte FlagSecondaryHue = 2;
@@ -42,7 +41,7 @@ public static class BlobDetector
     /// Fills Flags and Hue for each pixel in the inclusive row range; rows outside it keep their
     /// old values. Pixels are read as BGRA, four bytes each.
     /// </summary>
-    public static void ClassifyPixels(PixelBuffer image, int targetColor = -1, int neutralColor = -1, int startRow = 0, int endRow = 2147483647)
+    public static void ClassifyPixels(PixelBuffer image, int targetColor = -1, int neutralColor = -1, int startRow = 0, int endRow = int.MaxValue)
     {
         byte[] pixels = image.Pixels;
         byte[] flags = image.Flags;
@@ -66,20 +65,20 @@ public static class BlobDetector
                 // Dark means every channel is below 64.
                 if (max < 64)
                 {
-                    flag |= 8;
+                    flag |= FlagDark;
                 }
                 // Bright means near white: every channel at least 215 and a spread of no more than
                 // 40.
                 bool isBright = min >= 215 && chroma <= 40;
                 if (isBright)
                 {
-                    flag |= 32;
+                    flag |= FlagBright;
                 }
                 // Saturated needs chroma of at least 45% of max; for max 200 that is chroma 90 or
                 // more.
                 if (max >= 191 && chroma * 100 >= 45 * max)
                 {
-                    flag |= 16;
+                    flag |= FlagSaturated;
                 }
                 // 255 means no hue. Stored hues are degrees halved (0..179), so a real hue never
                 // takes this value.
@@ -113,22 +112,22 @@ public static class BlobDetector
                     // colour is given; a given colour replaces it.
                     if (targetColor < 0 && hue >= 85 && hue <= 170)
                     {
-                        flag |= 1;
+                        flag |= FlagTargetHue;
                     }
                     if (hue >= 35 && hue <= 62 && chroma * 100 >= 50 * max && max >= 178)
                     {
-                        flag |= 2;
+                        flag |= FlagSecondaryHue;
                     }
                 }
                 color = (red << 16) | (green << 8) | blue;
                 if (targetColor >= 0 && ColorWithinTolerance(color, targetColor, ColorTolerance))
                 {
-                    flag |= 1;
+                    flag |= FlagTargetHue;
                 }
                 // With no neutral colour given, bright (near-white) pixels count as neutral.
                 if (neutralColor >= 0 ? ColorWithinTolerance(color, neutralColor, ColorTolerance) : isBright)
                 {
-                    flag |= 4;
+                    flag |= FlagNeutral;
                 }
                 flags[index] = flag;
                 index++;
@@ -150,16 +149,14 @@ public static class BlobDetector
     /// is returned. Returns null when the image is under 24 pixels wide or the range spans fewer
     /// than 4 rows.
     /// </summary>
-    public static BarLayout? DetectLanes(PixelBuffer image, int startRow = 0, int endRow = 2147483647, bool byHue = false, double minDarkFraction = 0.2)
+    public static BarLayout? DetectLanes(PixelBuffer image, int startRow = 0, int endRow = int.MaxValue, bool byHue = false, double minDarkFraction = 0.2)
     {
-        BarLayout? result;
         int width = image.Width;
         endRow = Math.Min(endRow, image.Height - 1);
         startRow = Math.Max(0, startRow);
         if (width < 24 || endRow - startRow < 3)
         {
-            result = null;
-            return result;
+            return null;
         }
         byte[] flags = image.Flags;
         byte[] hues = image.Hue;
@@ -176,13 +173,13 @@ public static class BlobDetector
             while (column < width)
             {
                 byte flag = flags[rowStart + column];
-                if ((flag & 8) != 0)
+                if ((flag & FlagDark) != 0)
                 {
                     darkCount++;
                 }
                 // A run starts at a target or secondary pixel, or in hue mode at any hued pixel
                 // that is not bright.
-                if (byHue ? (hues[rowStart + column] == 255 || (flag & 32) != 0) : (flag & 3) == 0)
+                if (byHue ? (hues[rowStart + column] == 255 || (flag & FlagBright) != 0) : (flag & (FlagTargetHue | FlagSecondaryHue)) == 0)
                 {
                     column++;
                     continue;
@@ -196,11 +193,11 @@ public static class BlobDetector
                     byte pixelFlag = flags[index];
                     // Neutral pixels are passed over without extending runEnd, so neutral gaps are
                     // bridged but never end a run.
-                    if (byHue ? (hues[index] != 255 && HueDistance(hues[index], runHue) <= 8) : (pixelFlag & 3) != 0)
+                    if (byHue ? (hues[index] != 255 && HueDistance(hues[index], runHue) <= 8) : (pixelFlag & (FlagTargetHue | FlagSecondaryHue)) != 0)
                     {
                         runEnd = column;
                     }
-                    else if ((pixelFlag & 4) == 0)
+                    else if ((pixelFlag & FlagNeutral) == 0)
                     {
                         break;
                     }
@@ -227,7 +224,7 @@ public static class BlobDetector
                     byte after = flags[rowStart + Math.Min(width - 1, runRight + 4)];
                     // Outside hue mode, the pixel 4 columns beyond either end of the run must be
                     // dark or neutral.
-                    if ((((before | after) & 12) != 0) || byHue)
+                    if (((before | after) & (FlagNeutral | FlagDark)) != 0 || byHue)
                     {
                         candidates.Add((row, runLeft, runRight, hue));
                     }
@@ -237,8 +234,7 @@ public static class BlobDetector
         // At least 4 rows of candidates are needed, matching the 4-span minimum for a band.
         if (candidates.Count < 4)
         {
-            result = null;
-            return result;
+            return null;
         }
         List<List<(int Row, int L, int R, int Hue)>> bands = new List<List<(int Row, int L, int R, int Hue)>>();
         foreach ((int Row, int L, int R, int Hue) span in candidates)
@@ -262,9 +258,7 @@ public static class BlobDetector
             }
             if (match == null)
             {
-                bands.Add(new List<(int Row, int L, int R, int Hue)> {
-          span
-        });
+                bands.Add(new List<(int Row, int L, int R, int Hue)> { span });
             }
             else
             {
@@ -272,12 +266,9 @@ public static class BlobDetector
             }
         }
         // Bands of at least 4 spans are tried widest first, measured by total run length.
-        foreach (List<(int Row, int L, int R, int Hue)> band in bands.Where(group => group.Count >= 4).OrderByDescending(group => group.Sum(entry =>
-            {
-            return entry.R - entry.L + 1;
-            })).Take(8))
+        foreach (List<(int Row, int L, int R, int Hue)> band in bands.Where(group => group.Count >= 4).OrderByDescending(group => group.Sum(entry => entry.R - entry.L + 1)).Take(8))
         {
-            result = AnalyzeBand(image, band, byHue);
+            BarLayout? result = AnalyzeBand(image, band, byHue);
             if (result.HasValue)
             {
                 return result;
@@ -296,18 +287,9 @@ public static class BlobDetector
         int bottom = band[band.Count - 1].Row;
         int rowCount = bottom - top + 1;
         // Median of each edge, so a few ragged rows do not move the bar.
-        int left = Median(band.Select(entry =>
-        {
-            return entry.L;
-            }));
-        int right = Median(band.Select(entry =>
-        {
-            return entry.R;
-            }));
-        int hue = Median(band.Select(entry =>
-        {
-            return entry.Hue;
-        }));
+        int left = Median(band.Select(entry => entry.L));
+        int right = Median(band.Select(entry => entry.R));
+        int hue = Median(band.Select(entry => entry.Hue));
         // In hue mode, a median hue of 42..85 (84..170 degrees) is rejected.
         if (byHue && hue >= 42 && hue <= 85)
         {
@@ -347,13 +329,11 @@ public static class BlobDetector
         // The first pass looks for neutral columns across the frame plus 4 pixels. It also records
         // secondary-hue columns within the bar as the marker extent.
         var (position, count) = ScanColumns(image, top, bottom, left, right, spanLimit, rowCount, ref markerStart, ref markerEnd, false, hue, outerLeft - 4, outerRight + 4);
-        if ((count == 0) & byHue)
+        if (count == 0 && byHue)
         {
             // This fallback matches columns whose hue differs from the bar's. It never changes the
             // marker extent, because that is recorded only when byHue is false.
-            var (huePosition, hueCount) = ScanColumns(image, top, bottom, left, right, spanLimit, rowCount, ref markerStart, ref markerEnd, true, hue, outerLeft, outerRight);
-            position = huePosition;
-            count = hueCount;
+            (position, count) = ScanColumns(image, top, bottom, left, right, spanLimit, rowCount, ref markerStart, ref markerEnd, true, hue, outerLeft, outerRight);
         }
         if (count == 0)
         {
@@ -375,7 +355,7 @@ public static class BlobDetector
         int index = (topRow * image.Width) + column;
         while (row <= bottomRow)
         {
-            if ((image.Flags[index] & 8) != 0)
+            if ((image.Flags[index] & FlagDark) != 0)
             {
                 darkCount++;
             }
@@ -409,18 +389,18 @@ public static class BlobDetector
             while (row <= bottomRow)
             {
                 byte flag = flags[index];
-                if ((flag & 2) != 0)
+                if ((flag & FlagSecondaryHue) != 0)
                 {
                     secondaryCount++;
                 }
                 if (!byHue)
                 {
-                    if ((flag & 4) != 0)
+                    if ((flag & FlagNeutral) != 0)
                     {
                         matchCount++;
                     }
                 }
-                else if (hues[index] != 255 && HueDistance(hues[index], hue) > 20 && (flag & 2) == 0)
+                else if (hues[index] != 255 && HueDistance(hues[index], hue) > 20 && (flag & FlagSecondaryHue) == 0)
                 {
                     matchCount++;
                 }
@@ -522,7 +502,7 @@ public static class BlobDetector
     /// their shorter bounding side is at least minSize and their area is below a third of the
     /// window.
     /// </summary>
-    private static List<Blob> FindBlobs(PixelBuffer image, int minSize, int left = 0, int top = 0, int right = 2147483647, int bottom = 2147483647)
+    private static List<Blob> FindBlobs(PixelBuffer image, int minSize, int left = 0, int top = 0, int right = int.MaxValue, int bottom = int.MaxValue)
     {
         int width = image.Width;
         int height = image.Height;
@@ -542,7 +522,7 @@ public static class BlobDetector
         {
             Array.Clear(visited, (row * width) + left, right - left + 1);
         }
-        Stack<int> stack = floodStack ?? (floodStack = new Stack<int>());
+        Stack<int> stack = floodStack ??= new Stack<int>();
         List<Blob> blobs = new List<Blob>();
         int maxArea = ((right - left + 1) * (bottom - top + 1) / 3);
         for (int y = top; y <= bottom; y++)
@@ -550,14 +530,14 @@ public static class BlobDetector
             for (int x = left; x <= right; x++)
             {
                 int start = (y * width) + x;
-                byte label = (byte)(flags[start] & 48);
+                byte label = (byte)(flags[start] & (FlagSaturated | FlagBright));
                 if (label == 0 || visited[start])
                 {
                     continue;
                 }
-                if (label == 48)
+                if (label == (FlagSaturated | FlagBright))
                 {
-                    label = 32;
+                    label = FlagBright;
                 }
                 List<int> points = new List<int>();
                 int minX = x;
@@ -617,10 +597,10 @@ public static class BlobDetector
                     {
                         return;
                     }
-                    byte value = (byte)(flags[neighbor] & 48);
-                    if (value == 48)
+                    byte value = (byte)(flags[neighbor] & (FlagSaturated | FlagBright));
+                    if (value == (FlagSaturated | FlagBright))
                     {
-                        value = 32;
+                        value = FlagBright;
                     }
                     if (value == label)
                     {
@@ -688,7 +668,7 @@ public static class BlobDetector
         }
         return best;
     }
-    public static Bounds? FindMarker(PixelBuffer image, int left = 0, int top = 0, int right = 2147483647, int bottom = 2147483647, int minSize = 0)
+    public static Bounds? FindMarker(PixelBuffer image, int left = 0, int top = 0, int right = int.MaxValue, int bottom = int.MaxValue, int minSize = 0)
     {
         Bounds? best = null;
         // Blobs down to 5 pixels are collected so that small shapes still count as neighbours in
@@ -829,11 +809,11 @@ public static class BlobDetector
     /// </summary>
     public static int[] SampleRing(PixelBuffer image, Circle circle)
     {
-        int[] samples = new int[CircleScales.Length * 72];
+        int[] samples = new int[CircleScales.Length * SampleAngleCount];
         int index = 0;
         foreach (double scale in CircleScales)
         {
-            for (int step = 0; step < 72; step++)
+            for (int step = 0; step < SampleAngleCount; step++)
             {
                 var (x, y) = RingPoint(circle, scale, step);
                 samples[index] = x < 0 || y < 0 || x >= image.Width || y >= image.Height ? -1 : image.GetColorAt(x, y);
@@ -855,7 +835,7 @@ public static class BlobDetector
         {
             int mismatches = 0;
             int compared = 0;
-            for (int step = 0; step < 72; step++)
+            for (int step = 0; step < SampleAngleCount; step++)
             {
                 if (samples[index] >= 0)
                 {
@@ -882,31 +862,13 @@ public static class BlobDetector
     {
         // Step 0 is at the right of the circle. Angles increase clockwise on screen because y
         // grows downward.
-        double angle = step * Math.PI * 2.0 / 72;
+        double angle = step * Math.PI * 2.0 / SampleAngleCount;
         return ((int)Math.Round(circle.CenterX + (Math.Cos(angle) * circle.Radius * scale)), (int)Math.Round(circle.CenterY + (Math.Sin(angle) * circle.Radius * scale)));
     }
     private sealed record Blob(int Left, int Top, int Right, int Bottom, List<int> Points)
     {
-        public int Width
-        {
-            get
-            {
-                return (Right - Left) + 1;
-            }
-        }
-        public int Height
-        {
-            get
-            {
-                return (Bottom - Top) + 1;
-            }
-        }
-        public int Area
-        {
-            get
-            {
-                return Points.Count;
-            }
-        }
+        public int Width => (Right - Left) + 1;
+        public int Height => (Bottom - Top) + 1;
+        public int Area => Points.Count;
     }
 }

@@ -17,7 +17,7 @@ public static class ForegroundApp
     /// <summary>
     /// All three sets compare names ignoring case.
     /// </summary>
-    private static readonly HashSet<string> ExampleApps = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> KnownGames = new(StringComparer.OrdinalIgnoreCase)
     {
         StringTable.GetCachedString141(), StringTable.GetCachedString142(), StringTable.GetCachedString161(),
         StringTable.GetCachedString144(), StringTable.GetCachedString145(), StringTable.GetCachedString146(),
@@ -77,7 +77,7 @@ public static class ForegroundApp
 
     public static bool IsAllowed(string name)
     {
-        return ExampleApps.Contains(name);
+        return KnownGames.Contains(name);
     }
 
     public static bool IsForegroundMatch()
@@ -157,7 +157,7 @@ public static class ForegroundApp
         IntPtr window;
         uint pid;
         string name;
-        bool programId;
+        bool allowed;
         try
         {
             window = NativeMethods.GetForegroundWindow();
@@ -180,14 +180,14 @@ public static class ForegroundApp
                     }
                     catch { }
                 }
-                // Listed example names are always allowed. Any other name is allowed only if it is in
+                // Known game names are always allowed. Any other name is allowed only if it is in
                 // neither of the other sets, is not the shell window, and is a caption-less window
                 // covering its whole monitor. An empty name is never allowed.
-                programId = name.Length > 0
-                    && (ExampleApps.Contains(name) || (!ChromeApps.Contains(name) && !ShellApps.Contains(name)
+                allowed = name.Length > 0
+                    && (KnownGames.Contains(name) || (!ChromeApps.Contains(name) && !ShellApps.Contains(name)
                         && window != NativeMethods.GetShellWindow() && CoversMonitor(window)));
                 LastNameWindow = window;
-                LastNameAllowed = programId;
+                LastNameAllowed = allowed;
 
                 // Permission was decided on the raw process name, and only the returned name is
                 // normalised. These comparisons are case-sensitive, unlike the sets.
@@ -199,7 +199,7 @@ public static class ForegroundApp
                     LastName = name;
 
                 // LastName is stored even when the name is not allowed.
-                return programId ? LastName : null;
+                return allowed ? LastName : null;
             }
         }
         catch
@@ -238,24 +238,24 @@ public static class ForegroundApp
                         name = process.ProcessName;
                     }
                     catch { }
-                    bool example = name.Equals(StringTable.GetCachedString141(), StringComparison.OrdinalIgnoreCase);
-                    if (!example && name.Equals(StringTable.GetCachedString142(), StringComparison.OrdinalIgnoreCase))
+                    bool isTarget = name.Equals(StringTable.GetCachedString141(), StringComparison.OrdinalIgnoreCase);
+                    if (!isTarget && name.Equals(StringTable.GetCachedString142(), StringComparison.OrdinalIgnoreCase))
                     {
                         var title = new StringBuilder(64);
                         NativeMethods.GetWindowText(window, title, title.Capacity);
-                        example = title.ToString().Contains(StringTable.GetCachedString143(), StringComparison.OrdinalIgnoreCase);
+                        isTarget = title.ToString().Contains(StringTable.GetCachedString143(), StringComparison.OrdinalIgnoreCase);
                     }
                     // Same rule as GetForegroundName, except that a title match also allows the
                     // window.
-                    bool programId = example || (name.Length > 0
-                        && (ExampleApps.Contains(name) || (!ChromeApps.Contains(name) && !ShellApps.Contains(name)
+                    bool isGame = isTarget || (name.Length > 0
+                        && (KnownGames.Contains(name) || (!ChromeApps.Contains(name) && !ShellApps.Contains(name)
                             && window != NativeMethods.GetShellWindow() && CoversMonitor(window))));
                     app = new(
-                        example ? StringTable.GetCachedString149() : name.ToLowerInvariant(),
-                        programId,
-                        PrettyProcessName(name, example),
+                        isTarget ? StringTable.GetCachedString149() : name.ToLowerInvariant(),
+                        isGame,
+                        PrettyProcessName(name, isTarget),
                         false,
-                        example) { Pid = pid, Window = window };
+                        isTarget) { Pid = pid, Window = window };
                 }
 
                 GameWindow = window;
@@ -269,9 +269,9 @@ public static class ForegroundApp
         }
     }
 
-    private static string PrettyProcessName(string name, bool example)
+    private static string PrettyProcessName(string name, bool isTarget)
     {
-        if (example)
+        if (isTarget)
             return StringTable.GetCachedString143();
         if (name == StringTable.GetCachedString144() || name == StringTable.GetCachedString145() || name == StringTable.GetCachedString146())
             return StringTable.GetCachedString146();

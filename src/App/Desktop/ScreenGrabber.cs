@@ -19,31 +19,31 @@ internal sealed class ScreenGrabber : IDisposable
     /// <summary>
     /// GDI raster operation passed to BitBlt for a plain copy of the source pixels.
     /// </summary>
-    private const int SrcCopy = 13369376;
+    private const int SrcCopy = 0x00CC0020;
 
     [DllImport("user32.dll", EntryPoint = "GetDC")]
-    private static extern nint GetDC(nint p0);
+    private static extern nint GetDC(nint window);
 
     [DllImport("user32.dll", EntryPoint = "ReleaseDC")]
-    private static extern int ReleaseDC(nint p0, nint p1);
+    private static extern int ReleaseDC(nint window, nint dc);
 
     [DllImport("gdi32.dll", EntryPoint = "CreateCompatibleDC")]
-    private static extern nint CreateCompatibleDC(nint p0);
+    private static extern nint CreateCompatibleDC(nint dc);
 
     [DllImport("gdi32.dll", EntryPoint = "DeleteDC")]
-    private static extern bool DeleteDC(nint p0);
+    private static extern bool DeleteDC(nint dc);
 
     [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
-    private static extern bool DeleteObject(nint p0);
+    private static extern bool DeleteObject(nint gdiObject);
 
     [DllImport("gdi32.dll", EntryPoint = "SelectObject")]
-    private static extern nint SelectObject(nint p0, nint p1);
+    private static extern nint SelectObject(nint dc, nint gdiObject);
 
     [DllImport("gdi32.dll", EntryPoint = "CreateDIBSection")]
-    private static extern nint CreateDIBSection(nint p0, ref BitmapInfoHeader p1, int p2, out nint p3, nint p4, int p5);
+    private static extern nint CreateDIBSection(nint dc, ref BitmapInfoHeader header, int usage, out nint bits, nint section, int offset);
 
     [DllImport("gdi32.dll", EntryPoint = "BitBlt")]
-    private static extern bool BitBlt(nint p0, int p1, int p2, int p3, int p4, nint p5, int p6, int p7, int p8);
+    private static extern bool BitBlt(nint destination, int x, int y, int width, int height, nint source, int sourceX, int sourceY, int rop);
 
     [DllImport("gdi32.dll", EntryPoint = "GdiFlush")]
     private static extern bool GdiFlush();
@@ -52,13 +52,13 @@ internal sealed class ScreenGrabber : IDisposable
     private static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll", EntryPoint = "GetClientRect")]
-    private static extern bool GetClientRect(nint p0, out WindowRect p1);
+    private static extern bool GetClientRect(nint window, out WindowRect rect);
 
     [DllImport("user32.dll", EntryPoint = "ClientToScreen")]
-    private static extern bool ClientToScreen(nint p0, ref ScreenPoint p1);
+    private static extern bool ClientToScreen(nint window, ref ScreenPoint point);
 
     [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern int GetWindowThreadProcessId(nint p0, out int p1);
+    private static extern int GetWindowThreadProcessId(nint window, out int processId);
 
     public bool CopyFrame(int left, int top, PixelBuffer buffer)
     {
@@ -154,10 +154,9 @@ internal sealed class ScreenGrabber : IDisposable
 
     public static (int Left, int Top, int Width, int Height)? GetClientBounds(nint window)
     {
-        WindowRect rect;
         // GetClientRect always reports a zero left and top, so the last two fields hold the client
         // width and height. Areas of 8 pixels or less in either direction are rejected.
-        if (window == 0 || !GetClientRect(window, out rect) || rect.Width <= 8 || rect.Height <= 8)
+        if (window == 0 || !GetClientRect(window, out WindowRect rect) || rect.Width <= 8 || rect.Height <= 8)
             return null;
         // Client (0,0), converted to the client area's top-left in screen coordinates.
         var origin = new ScreenPoint();
@@ -174,8 +173,7 @@ internal sealed class ScreenGrabber : IDisposable
 
     public static int GetWindowProcessId(nint window)
     {
-        int processId;
-        GetWindowThreadProcessId(window, out processId);
+        GetWindowThreadProcessId(window, out int processId);
         return processId;
     }
 

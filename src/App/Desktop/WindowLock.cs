@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Resources;
 
 namespace App.Desktop;
@@ -13,14 +14,14 @@ internal static class WindowLock
     private static nint lastCheckedWindow;
     private static bool lastCheckResult;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "IsWindow")]
-    private static extern bool IsWindow(nint p0);
+    [DllImport("user32.dll", EntryPoint = "IsWindow")]
+    private static extern bool IsWindow(nint window);
 
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern int GetWindowThreadProcessId(nint p0, out int p1);
+    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
+    private static extern int GetWindowThreadProcessId(nint window, out int processId);
 
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowTextW", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern int GetWindowText(nint p0, [System.Runtime.InteropServices.Out] char[] p1, int p2);
+    [DllImport("user32.dll", EntryPoint = "GetWindowTextW", CharSet = CharSet.Unicode)]
+    private static extern int GetWindowText(nint window, [Out] char[] text, int maxCount);
 
     public static nint Locked => lockedWindow;
 
@@ -59,8 +60,7 @@ internal static class WindowLock
         var result = false;
         try
         {
-            int processId;
-            GetWindowThreadProcessId(window, out processId);
+            GetWindowThreadProcessId(window, out int processId);
             // Fallback name, kept when the window has no process id or the process lookup throws.
             var processName = StringTable.GetCachedString63();
             if (processId != 0)

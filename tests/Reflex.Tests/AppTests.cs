@@ -55,7 +55,7 @@ public class AppTests
     public void PriorityRisesAfterThreeSlowTicksInARow()
     {
         long slow = System.Diagnostics.Stopwatch.Frequency / 500;
-        long budget = PriorityBooster.minimumIntervalTicks;
+        long budget = PriorityBooster.MinimumIntervalTicks;
         var booster = new PriorityBooster();
 
         booster.ObserveTimings(slow, budget);

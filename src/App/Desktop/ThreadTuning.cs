@@ -1,4 +1,3 @@
-#pragma warning disable CA1060, SYSLIB1054
 using System.Runtime.InteropServices;
 using System.Threading;
 using Reflex.MacroEngine.Native;
@@ -13,7 +12,7 @@ internal static class ThreadTuning
     /// <summary>
     /// The struct's marshalled length is passed as the buffer size, computed once.
     /// </summary>
-    private static readonly uint xa = (uint)Marshal.SizeOf<TimingNative.PROCESS_POWER_THROTTLING_STATE>();
+    private static readonly uint StateSize = (uint)Marshal.SizeOf<TimingNative.PROCESS_POWER_THROTTLING_STATE>();
 
     public static void DisableThreadPowerThrottling()
     {
@@ -21,7 +20,7 @@ internal static class ThreadTuning
         {
             // Bit 1 set in ControlMask but clear in StateMask switches that throttling off instead
             // of leaving it to the system.
-            var xd = new TimingNative.PROCESS_POWER_THROTTLING_STATE
+            var state = new TimingNative.PROCESS_POWER_THROTTLING_STATE
             {
                 Version = 1u,
                 ControlMask = 1u,
@@ -33,8 +32,8 @@ internal static class ThreadTuning
             TimingNative.SetThreadInformation(
                 TimingNative.GetCurrentThread(),
                 3,
-                ref xd,
-                xa);
+                ref state,
+                StateSize);
         }
         catch
         {
@@ -53,7 +52,7 @@ internal struct PriorityBooster
     private static readonly long PromoteTicks = System.Diagnostics.Stopwatch.Frequency * 3L / 2000L;
 
     /// <summary>Ticks whose budget is below this are ignored.</summary>
-    public static readonly long minimumIntervalTicks = System.Diagnostics.Stopwatch.Frequency * 4L / 1000L;
+    public static readonly long MinimumIntervalTicks = System.Diagnostics.Stopwatch.Frequency * 4L / 1000L;
 
     /// <summary>
     /// With a 10,000,000 Hz Stopwatch, PromoteTicks is 15,000 (1.5 ms) and the minimum budget
@@ -73,7 +72,7 @@ internal struct PriorityBooster
     public void ObserveTimings(long dt, long budget)
     {
         // Skipped ticks leave the streak unchanged rather than resetting it.
-        if (raised || budget < minimumIntervalTicks)
+        if (raised || budget < MinimumIntervalTicks)
         {
             return;
         }
@@ -94,7 +93,7 @@ internal struct PriorityBooster
 
         try
         {
-            System.Threading.Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Highest;
+            Thread.CurrentThread.Priority = ThreadPriority.Highest;
         }
         catch
         {
@@ -107,13 +106,13 @@ internal struct PriorityBooster
 
     /// <summary>Reset to baseline; if the boost was raised, the priority restores to
     /// <paramref name="priority"/> (AboveNormal by default).</summary>
-    public void RestorePriority(System.Threading.ThreadPriority priority = System.Threading.ThreadPriority.AboveNormal)
+    public void RestorePriority(ThreadPriority priority = ThreadPriority.AboveNormal)
     {
         if (raised)
         {
             try
             {
-                System.Threading.Thread.CurrentThread.Priority = priority;
+                Thread.CurrentThread.Priority = priority;
             }
             catch
             {

@@ -27,16 +27,13 @@ public static class ThemeManager
     /// </summary>
     public static void ApplyTheme(Application app, string themeId)
     {
-        ResourceDictionary base0 = new()
+        ResourceDictionary baseTheme = new()
         {
             Source = new Uri(StringTable.GetCachedString90())
         };
-        // Same instance as base0, so the palette entries written into base0 are part of what gets
-        // merged.
-        ResourceDictionary file = base0;
         try
         {
-            ApplyPalette(base0, ThemeCatalog.Get(themeId));
+            ApplyPalette(baseTheme, ThemeCatalog.Get(themeId));
         }
         catch
         {
@@ -48,12 +45,12 @@ public static class ThemeManager
         foreach (ResourceDictionary old in Applied)
             assets.Remove(old);
         int first = assets.Count;
-        assets.Add(file);
-        foreach (string file2 in Extra)
+        assets.Add(baseTheme);
+        foreach (string name in Extra)
         {
             assets.Add(new ResourceDictionary
             {
-                Source = new Uri("/Reflex;component/Themes/" + file2 + ".xaml", UriKind.Relative)
+                Source = new Uri("/Reflex;component/Themes/" + name + ".xaml", UriKind.Relative)
             });
         }
         Applied = [.. assets.Skip(first)];
@@ -66,20 +63,20 @@ public static class ThemeManager
     {
         // All seven colours are parsed before any entry is written, so a bad value throws while
         // the loaded dictionary is still unchanged.
-        Color Bg = ParseColor(def.Bg);
+        Color background = ParseColor(def.Bg);
         Color panel = ParseColor(def.Panel);
         Color stage = ParseColor(def.Stage);
         Color accent = ParseColor(def.Accent);
         Color text = ParseColor(def.Text);
-        Color circle = ParseColor(def.Faint);
+        Color faint = ParseColor(def.Faint);
         Color onAccent = ParseColor(def.OnAccent);
-        // Blending toward black darkens. For example, Blend(Bg, black, 0.25) keeps 75% of each
-        // channel: 0x40 becomes 0x30.
-        Color color = Colors.Black;
+        // Blending toward black darkens. For example, Blend(background, black, 0.25) keeps 75% of
+        // each channel: 0x40 becomes 0x30.
+        Color black = Colors.Black;
         Color white = Colors.White;
 
         // base palette
-        dict[StringTable.GetCachedString97()] = Bg;
+        dict[StringTable.GetCachedString97()] = background;
         dict[StringTable.GetCachedString98()] = panel;
         dict[StringTable.GetCachedString99()] = accent;
         // Derive keeps the RGB and replaces the alpha: 28/255 is about 11% opacity.
@@ -87,17 +84,17 @@ public static class ThemeManager
         dict[StringTable.GetCachedString101()] = text;
 
         // derived brushes
-        Brush(dict, StringTable.GetCachedString102(), Bg);
-        Brush(dict, StringTable.GetCachedString103(), Blend(Bg, color, 0.25));
+        Brush(dict, StringTable.GetCachedString102(), background);
+        Brush(dict, StringTable.GetCachedString103(), Blend(background, black, 0.25));
         Brush(dict, StringTable.GetCachedString104(), panel);
         // Lightens slightly, e.g. a channel of 32 becomes 32 + 223 × 0.05 = 43.15, truncated to
         // 43.
         Brush(dict, StringTable.GetCachedString105(), Blend(panel, white, 0.05));
-        Brush(dict, StringTable.GetCachedString106(), Blend(Bg, color, 0.25));
-        Brush(dict, StringTable.GetCachedString107(), Blend(Bg, panel, 0.6));
+        Brush(dict, StringTable.GetCachedString106(), Blend(background, black, 0.25));
+        Brush(dict, StringTable.GetCachedString107(), Blend(background, panel, 0.6));
         // Alpha 242 leaves this brush almost opaque.
         Brush(dict, StringTable.GetCachedString108(), Derive(Blend(panel, white, 0.04), 242));
-        Brush(dict, StringTable.GetCachedString109(), Derive(Bg, 230));
+        Brush(dict, StringTable.GetCachedString109(), Derive(background, 230));
         Brush(dict, StringTable.GetCachedString110(), Blend(panel, white, 0.08));
         Brush(dict, StringTable.GetCachedString111(), Blend(panel, white, 0.13));
         Brush(dict, StringTable.GetCachedString112(), accent);
@@ -105,62 +102,62 @@ public static class ThemeManager
         Brush(dict, StringTable.GetCachedString114(), Derive(accent, 46));
         Brush(dict, StringTable.GetCachedString115(), Derive(accent, 77));
         Brush(dict, StringTable.GetCachedString116(), Derive(accent, 144));
-        Brush(dict, StringTable.GetCachedString117(), Blend(Bg, accent, 0.16));
+        Brush(dict, StringTable.GetCachedString117(), Blend(background, accent, 0.16));
         Brush(dict, StringTable.GetCachedString118(), onAccent);
         Brush(dict, StringTable.GetCachedString119(), text);
         // 0.3 stays close to the text colour, and 0.7 leans toward the faint colour.
-        Brush(dict, StringTable.GetCachedString120(), Blend(text, circle, 0.3));
-        Brush(dict, StringTable.GetCachedString121(), Blend(text, circle, 0.7));
-        Brush(dict, StringTable.GetCachedString122(), circle);
+        Brush(dict, StringTable.GetCachedString120(), Blend(text, faint, 0.3));
+        Brush(dict, StringTable.GetCachedString121(), Blend(text, faint, 0.7));
+        Brush(dict, StringTable.GetCachedString122(), faint);
         Brush(dict, StringTable.GetCachedString123(), Derive(text, 36));
 
         // Horizontal fade of the accent, from alpha 36 on the left to 8 on the right.
         dict["CardAccentTintBg"] = Freeze(new LinearGradientBrush(Derive(accent, 36), Derive(accent, 8), new Point(0.0, 0.0), new Point(1.0, 0.0)));
-        LinearGradientBrush linearGradientBrush = new() { StartPoint = new Point(0.0, 0.0), EndPoint = new Point(0.6, 1.0) };
-        linearGradientBrush.GradientStops.Add(new GradientStop(Blend(Bg, accent, 0.26), 0.0));
-        linearGradientBrush.GradientStops.Add(new GradientStop(Blend(Bg, accent, 0.1), 0.6));
-        linearGradientBrush.GradientStops.Add(new GradientStop(Blend(Bg, accent, 0.04), 1.0));
-        dict["HeroGradientBg"] = Freeze(linearGradientBrush);
-        LinearGradientBrush linearGradientBrush2 = new() { StartPoint = new Point(0.0, 0.0), EndPoint = new Point(0.0, 1.0) };
-        linearGradientBrush2.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.07), 0.0));
-        linearGradientBrush2.GradientStops.Add(new GradientStop(panel, 0.55));
-        dict["DashboardCardBrush"] = Freeze(linearGradientBrush2);
-        LinearGradientBrush linearGradientBrush3 = new() { StartPoint = new Point(0.0, 0.0), EndPoint = new Point(0.8, 1.0) };
-        linearGradientBrush3.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.1), 0.0));
-        linearGradientBrush3.GradientStops.Add(new GradientStop(Blend(panel, color, 0.05), 0.7));
-        dict["SubCardBrush"] = Freeze(linearGradientBrush3);
+        LinearGradientBrush heroGradient = new() { StartPoint = new Point(0.0, 0.0), EndPoint = new Point(0.6, 1.0) };
+        heroGradient.GradientStops.Add(new GradientStop(Blend(background, accent, 0.26), 0.0));
+        heroGradient.GradientStops.Add(new GradientStop(Blend(background, accent, 0.1), 0.6));
+        heroGradient.GradientStops.Add(new GradientStop(Blend(background, accent, 0.04), 1.0));
+        dict["HeroGradientBg"] = Freeze(heroGradient);
+        LinearGradientBrush dashboardCard = new() { StartPoint = new Point(0.0, 0.0), EndPoint = new Point(0.0, 1.0) };
+        dashboardCard.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.07), 0.0));
+        dashboardCard.GradientStops.Add(new GradientStop(panel, 0.55));
+        dict["DashboardCardBrush"] = Freeze(dashboardCard);
+        LinearGradientBrush subCard = new() { StartPoint = new Point(0.0, 0.0), EndPoint = new Point(0.8, 1.0) };
+        subCard.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.1), 0.0));
+        subCard.GradientStops.Add(new GradientStop(Blend(panel, black, 0.05), 0.7));
+        dict["SubCardBrush"] = Freeze(subCard);
         // Stage glow centred in the element, narrower (0.62) than tall (0.8) in relative units.
-        RadialGradientBrush radialGradientBrush = new()
+        RadialGradientBrush stageGradient = new()
         {
             Center = new Point(0.5, 0.5),
             GradientOrigin = new Point(0.5, 0.5),
             RadiusX = 0.62,
             RadiusY = 0.8
         };
-        radialGradientBrush.GradientStops.Add(new GradientStop(stage, 0.0));
-        radialGradientBrush.GradientStops.Add(new GradientStop(Blend(Bg, stage, 0.25), 1.0));
-        dict["StageGradientBrush"] = Freeze(radialGradientBrush);
-        RadialGradientBrush radialGradientBrush2 = new()
+        stageGradient.GradientStops.Add(new GradientStop(stage, 0.0));
+        stageGradient.GradientStops.Add(new GradientStop(Blend(background, stage, 0.25), 1.0));
+        dict["StageGradientBrush"] = Freeze(stageGradient);
+        RadialGradientBrush stageInner = new()
         {
             Center = new Point(0.5, 0.35),
             GradientOrigin = new Point(0.5, 0.35),
             RadiusX = 0.75,
             RadiusY = 0.75
         };
-        radialGradientBrush2.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.1), 0.0));
-        radialGradientBrush2.GradientStops.Add(new GradientStop(Blend(Bg, color, 0.1), 1.0));
-        dict["StageInnerBrush"] = Freeze(radialGradientBrush2);
+        stageInner.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.1), 0.0));
+        stageInner.GradientStops.Add(new GradientStop(Blend(background, black, 0.1), 1.0));
+        dict["StageInnerBrush"] = Freeze(stageInner);
         // The origin sits at the top centre, so the accent tint spreads down from the top edge.
-        RadialGradientBrush radialGradientBrush3 = new()
+        RadialGradientBrush windowBackground = new()
         {
             Center = new Point(0.5, 0.0),
             GradientOrigin = new Point(0.5, 0.0),
             RadiusX = 0.9,
             RadiusY = 0.9
         };
-        radialGradientBrush3.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.11), 0.0));
-        radialGradientBrush3.GradientStops.Add(new GradientStop(panel, 1.0));
-        dict["WindowBackgroundBrush"] = Freeze(radialGradientBrush3);
+        windowBackground.GradientStops.Add(new GradientStop(Blend(panel, accent, 0.11), 0.0));
+        windowBackground.GradientStops.Add(new GradientStop(panel, 1.0));
+        dict["WindowBackgroundBrush"] = Freeze(windowBackground);
 
         // ShadowDepth 0 keeps the shadow centred, so it reads as a glow on all sides.
         dict["AccentGlow"] = Freeze(new DropShadowEffect

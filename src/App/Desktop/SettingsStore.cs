@@ -39,7 +39,7 @@ public sealed class SettingsStore : IDisposable
 
         // Read before the import, because MigratePulseSettings always sets ImportedFromPulse. True
         // here means that flag changed and must be written to disk.
-        bool pulse = !Settings.ImportedFromPulse;
+        bool importing = !Settings.ImportedFromPulse;
         MigratePulseSettings(Settings);
         // Runs after the import, so an imported block also gets a non-null Autopilot, default keys
         // and a clamped window size.
@@ -63,13 +63,13 @@ public sealed class SettingsStore : IDisposable
 
         // Saves fire 600 ms after the timer starts. Save exceptions go to SaveFailed instead of
         // propagating.
-        this.saver = new AutosaveTimer(
+        saver = new AutosaveTimer(
             TimeSpan.FromMilliseconds(600),
             Save,
             e => SaveFailed?.Invoke(e));
         // Starts the timer at once when a migration changed flags, so they are stored even if
         // StartAutosave is never called.
-        if (pulse || lead)
+        if (importing || lead)
         {
             saver.Start();
         }
@@ -108,9 +108,9 @@ public sealed class SettingsStore : IDisposable
             string content = File.ReadAllText(file);
             // A JSON "null" document or a missing Autopilot section gives null and leaves the
             // settings untouched.
-            AutopilotSettings? gp = JsonSerializer.Deserialize<PulseSettingsFile>(content, SettingsStorage.JsonOptions)?.Autopilot;
+            AutopilotSettings? imported = JsonSerializer.Deserialize<PulseSettingsFile>(content, SettingsStorage.JsonOptions)?.Autopilot;
 
-            if (gp == null)
+            if (imported == null)
             {
                 return;
             }
@@ -119,13 +119,13 @@ public sealed class SettingsStore : IDisposable
             InputBinding binding = settings.Autopilot?.Hotkey ?? InputBinding.None;
 
             // keep the current hotkey if the imported one is unset
-            if (gp.Hotkey.IsNone && !binding.IsNone)
+            if (imported.Hotkey.IsNone && !binding.IsNone)
             {
-                gp.Hotkey = binding;
+                imported.Hotkey = binding;
             }
 
             // The imported block replaces the whole autopilot section, not single fields.
-            settings.Autopilot = gp;
+            settings.Autopilot = imported;
             migrationNotice = Strings.Settings_Hotkey_PulseMigrated;
         }
         catch

@@ -1,3 +1,4 @@
+using Reflex.Localization;
 using Reflex.Models;
 
 namespace Reflex.Authentication;
@@ -27,7 +28,7 @@ public sealed class AccountService : IDisposable
     /// while signed out.
     /// </summary>
     private static readonly ProfileUpdateBody LoggedOut =
-        new(false, "session_expired", Reflex.Localization.Loc.T("accountservice.please_log_in_again"), null);
+        new(false, "session_expired", Loc.T("accountservice.please_log_in_again"), null);
 
     private readonly AuthApiClient _api = new();
     private readonly LicenseTokenVerifier _verifier = new(PublicKeyB64);
@@ -119,7 +120,7 @@ public sealed class AccountService : IDisposable
             // The recheck loop starts even offline. Its first successful refresh replaces this
             // session with one whose IsOffline is false.
             Begin(stored.RefreshToken, remember: true, session);
-            return new AuthResult(AuthResultCode.Ok, Reflex.Localization.Loc.T("accountservice.offline_mode_the_login_server"), session);
+            return new AuthResult(AuthResultCode.Ok, Loc.T("accountservice.offline_mode_the_login_server"), session);
         }
 
         // Also reached for any inconclusive code that is neither a rejection nor a connectivity
@@ -133,7 +134,7 @@ public sealed class AccountService : IDisposable
         // The username is trimmed before sending but the password is not. A whitespace-only
         // password passes this check and goes to the server as typed.
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.enter_your_username_and_password"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.enter_your_username_and_password"));
 
         ApiOutcome o = await _api.LoginAsync(username.Trim(), password, _deviceId).ConfigureAwait(false);
         return o.Code == AuthResultCode.Ok
@@ -148,19 +149,19 @@ public sealed class AccountService : IDisposable
                                                 string licenseKey, bool remember)
     {
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.choose_a_username_and_password"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.choose_a_username_and_password"));
 
         // Email is optional; given, it must at least look like one.
         email = email?.Trim() ?? string.Empty;
         // This only looks for an '@' and a '.' anywhere in the string, so "a.b@c" passes.
         if (email.Length > 0 && (!email.Contains('@') || !email.Contains('.')))
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.that_email_doesn_t_look"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.that_email_doesn_t_look"));
 
         // Normalize returns null when the key doesn't fit the expected format. The normalized
         // form, not the raw input, is sent.
         string? key = LicenseKeyFormat.Normalize(licenseKey);
         if (key is null)
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.enter_your_license_key_like"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.enter_your_license_key_like"));
 
         ApiOutcome o = await _api.RegisterAsync(username.Trim(), email, password, key, _deviceId)
                                  .ConfigureAwait(false);
@@ -185,11 +186,11 @@ public sealed class AccountService : IDisposable
     public async Task<AuthResult> RedeemAsync(string licenseKey)
     {
         if (string.IsNullOrWhiteSpace(licenseKey))
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.paste_your_license_key_first"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.paste_your_license_key_first"));
 
         string? tok; lock (_gate) tok = _refreshToken;
         if (tok is null)
-            return new AuthResult(AuthResultCode.SessionExpired, Reflex.Localization.Loc.T("accountservice.please_log_in_again"));
+            return new AuthResult(AuthResultCode.SessionExpired, Loc.T("accountservice.please_log_in_again"));
 
         ApiOutcome o = await _api.RedeemAsync(licenseKey.Trim(), _deviceId, tok).ConfigureAwait(false);
         // A redeemed key can change the account's expiry, so the session is re-read and published
@@ -207,7 +208,7 @@ public sealed class AccountService : IDisposable
 
         string? tok; lock (_gate) tok = _refreshToken;
         if (tok is null)
-            return new AuthResult(AuthResultCode.SessionExpired, Reflex.Localization.Loc.T("accountservice.please_log_in_again"));
+            return new AuthResult(AuthResultCode.SessionExpired, Loc.T("accountservice.please_log_in_again"));
 
         ApiOutcome o = await _api.RedeemReflexAsync(key.Trim(), _deviceId, tok).ConfigureAwait(false);
         return new AuthResult(o.Code, o.Message);
@@ -217,9 +218,9 @@ public sealed class AccountService : IDisposable
     public async Task<AuthResult> RedeemWithPasswordAsync(string username, string password, string licenseKey)
     {
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.type_your_username_and_password"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.type_your_username_and_password"));
         if (string.IsNullOrWhiteSpace(licenseKey))
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.paste_your_new_license_key"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.paste_your_new_license_key"));
 
         ApiOutcome o = await _api.RedeemAsync(licenseKey.Trim(), _deviceId, null, username.Trim(), password)
                                  .ConfigureAwait(false);
@@ -308,7 +309,7 @@ public sealed class AccountService : IDisposable
     public async Task<(bool Ok, string Msg)> SetFeaturedBadgesAsync(string[] ids)
     {
         string? tok; lock (_gate) tok = _refreshToken;
-        return tok is null ? (false, Reflex.Localization.Loc.T("accountservice.log_in_first"))
+        return tok is null ? (false, Loc.T("accountservice.log_in_first"))
             : await _api.SetFeaturedAsync(new FeaturedBody(tok, _deviceId, ids)).ConfigureAwait(false);
     }
 
@@ -356,7 +357,7 @@ public sealed class AccountService : IDisposable
     {
         string? tok; lock (_gate) tok = _refreshToken;
         return tok is null
-            ? (false, Reflex.Localization.Loc.T("accountservice.log_in_first"))
+            ? (false, Loc.T("accountservice.log_in_first"))
             : await _api.SubmitCommunityAsync(
                 new CommunitySubmitBody(tok, _deviceId, title, game, description, codes))
                 .ConfigureAwait(false);
@@ -381,7 +382,7 @@ public sealed class AccountService : IDisposable
         // The signed-out reply reports the liked state as the opposite of the request, meaning
         // unchanged, with zero counts.
         return tok is null
-            ? new CommunityLikeResultBody(false, !like, 0, 0, Reflex.Localization.Loc.T("accountservice.log_in_to_like_sets"))
+            ? new CommunityLikeResultBody(false, !like, 0, 0, Loc.T("accountservice.log_in_to_like_sets"))
             : await _api.LikeCommunityAsync(id, like, tok, _deviceId).ConfigureAwait(false);
     }
 
@@ -400,7 +401,7 @@ public sealed class AccountService : IDisposable
     {
         string? tok; lock (_gate) tok = _refreshToken;
         return tok is null
-            ? (false, Reflex.Localization.Loc.T("accountservice.log_in_first"))
+            ? (false, Loc.T("accountservice.log_in_first"))
             : await _api.WithdrawCommunityAsync(id, tok, _deviceId).ConfigureAwait(false);
     }
 
@@ -424,15 +425,15 @@ public sealed class AccountService : IDisposable
     public async Task<AuthResult> ChangePasswordAsync(string currentPassword, string newPassword)
     {
         if (string.IsNullOrEmpty(currentPassword) || string.IsNullOrEmpty(newPassword))
-            return new AuthResult(AuthResultCode.BadInput, Reflex.Localization.Loc.T("accountservice.fill_in_your_current_and"));
+            return new AuthResult(AuthResultCode.BadInput, Loc.T("accountservice.fill_in_your_current_and"));
 
         string? tok; lock (_gate) tok = _refreshToken;
         if (tok is null)
-            return new AuthResult(AuthResultCode.SessionExpired, Reflex.Localization.Loc.T("accountservice.please_log_in_again"));
+            return new AuthResult(AuthResultCode.SessionExpired, Loc.T("accountservice.please_log_in_again"));
 
         ApiOutcome o = await _api.ChangePasswordAsync(tok, _deviceId, currentPassword, newPassword)
                                  .ConfigureAwait(false);
-        return new AuthResult(o.Code, o.Code == AuthResultCode.Ok ? Reflex.Localization.Loc.T("accountservice.password_changed") : o.Message);
+        return new AuthResult(o.Code, o.Code == AuthResultCode.Ok ? Loc.T("accountservice.password_changed") : o.Message);
     }
 
     /// <summary>Deliberate sign-out: forget this account's saved session and revoke server-side.</summary>
@@ -463,7 +464,7 @@ public sealed class AccountService : IDisposable
         TokenPayload? p = string.IsNullOrEmpty(refreshToken) ? null
                         : _verifier.Verify(token, _deviceId, DateTime.UtcNow);
         if (p is null) // the server handed us something we cannot prove came from it
-            return new AuthResult(AuthResultCode.BadResponse, Reflex.Localization.Loc.T("accountservice.the_login_server_s_reply"));
+            return new AuthResult(AuthResultCode.BadResponse, Loc.T("accountservice.the_login_server_s_reply"));
 
         var session = new LicenseSession(p.Username, p.AccountExpiresUtc, p.ExpiresUtc, false);
         // Only when remember is on is the verified token persisted, so TryResumeAsync finds it
@@ -539,7 +540,7 @@ public sealed class AccountService : IDisposable
                     // This account's saved session is removed before Revoke, so a handler reacting
                     // to the event already sees no session of it to resume.
                     if (Current?.Username is { } name) _store.Remove(name);
-                    Revoke(o.Message ?? Reflex.Localization.Loc.T("accountservice.your_account_is_no_longer"));
+                    Revoke(o.Message ?? Loc.T("accountservice.your_account_is_no_longer"));
                     return;
                 }
 
@@ -564,7 +565,7 @@ public sealed class AccountService : IDisposable
                 }
                 else
                 {
-                    Revoke(Reflex.Localization.Loc.T("accountservice.couldn_t_reach_the_login"));
+                    Revoke(Loc.T("accountservice.couldn_t_reach_the_login"));
                     return;
                 }
             }

@@ -1,13 +1,14 @@
 using System.Collections;
 using System.ComponentModel;
 using System.Reflection;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Reflex.Localization;
 
 public static class LocRefresh
 {
     // ObservableObject.OnPropertyChanged is protected; reach it once for the whole tree.
-    private static readonly MethodInfo? Raise = typeof(CommunityToolkit.Mvvm.ComponentModel.ObservableObject)
+    private static readonly MethodInfo? Raise = typeof(ObservableObject)
         .GetMethod("OnPropertyChanged", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(PropertyChangedEventArgs)], null);
 
     // Empty name: every property of the object is reported as changed.
@@ -33,7 +34,7 @@ public static class LocRefresh
             if (!seen.Add(item) || seen.Count > 5000)
                 continue;
 
-            if (item is CommunityToolkit.Mvvm.ComponentModel.ObservableObject self)
+            if (item is ObservableObject self)
             {
                 // A throwing handler is ignored so one object cannot stop the rest of the walk.
                 try { Raise?.Invoke(self, [All]); } catch { }
@@ -72,7 +73,7 @@ public static class LocRefresh
                 object? value;
                 // A getter that throws is skipped.
                 try { value = property.GetValue(item); } catch { continue; }
-                if (value is not null && ((value is IEnumerable enumerable && value is not string) || IsViewModel(value)))
+                if (value is not null && (value is IEnumerable and not string || IsViewModel(value)))
                     yield return value;
             }
         }

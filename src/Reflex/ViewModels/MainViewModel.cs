@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using App.Desktop;
+using Reflex.Localization;
 
 namespace Reflex.ViewModels;
 
@@ -66,12 +67,12 @@ public sealed partial class PreviewMark : ObservableObject {
             "perfect" => ((Brush)Gold, ""),
             "marker"  => (Accent, ""),
             "aim"     => ((Brush)White, ""),
-            "ring"    => ((Brush)Violet, HasFill ? Reflex.Localization.Loc.F("autopilot.mark_ring_fill", ("pct", (int)Math.Round(Fill * 100))) : Reflex.Localization.Loc.T("autopilot.mark_ring")),
+            "ring"    => ((Brush)Violet, HasFill ? Loc.F("autopilot.mark_ring_fill", ("pct", (int)Math.Round(Fill * 100))) : Loc.T("autopilot.mark_ring")),
             "arrow"   => ((Brush)Red, (ArrowKey)(int)m.Value switch {
-                ArrowKey.Left  => "← " + Reflex.Localization.Loc.T("autopilot.key_left"),
-                ArrowKey.Right => "→ " + Reflex.Localization.Loc.T("autopilot.key_right"),
-                ArrowKey.Up    => "↑ " + Reflex.Localization.Loc.T("autopilot.key_up"),
-                _              => "↓ " + Reflex.Localization.Loc.T("autopilot.key_down"),
+                ArrowKey.Left  => "← " + Loc.T("autopilot.key_left"),
+                ArrowKey.Right => "→ " + Loc.T("autopilot.key_right"),
+                ArrowKey.Up    => "↑ " + Loc.T("autopilot.key_up"),
+                _              => "↓ " + Loc.T("autopilot.key_down"),
             }),
             _ => ((Brush)White, ""),
         };

@@ -82,7 +82,7 @@ public partial class LoadingWindow : Window
     /// Faint speckles drifting upward behind the card.
     private void Sparks()
     {
-        var rng = new System.Random();
+        var rng = new Random();
         var fill = (Brush)FindResource("AccentBrush");
         // The design size acts as a floor in case the measured size is zero or smaller.
         double width = Math.Max(ActualWidth, 600), height = Math.Max(ActualHeight, 400);

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using Reflex.ViewModels;
 
 namespace Reflex.Views
@@ -24,7 +25,7 @@ namespace Reflex.Views
         // PasswordBox does not support binding, so it is bridged into the view model by hand.
         private void OnPasswordChanged(object sender, RoutedEventArgs e)
         {
-            ((LoginViewModel)DataContext).Password = ((System.Windows.Controls.PasswordBox)sender).Password;
+            ((LoginViewModel)DataContext).Password = ((PasswordBox)sender).Password;
         }
 
         /// <summary>

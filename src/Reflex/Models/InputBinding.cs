@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using App.Desktop;
-using Reflex.MacroEngine.Native;
 
 namespace Reflex.Models;
 
@@ -24,9 +23,9 @@ public readonly record struct InputBinding(InputKind Kind, int Code)
     [JsonIgnore]
     public bool IsNone => Kind == InputKind.None;
 
-    /// <summary>True for the two momentary mouse codes (<c>6</c> and <c>7</c>); every other binding is not momentary.</summary>
+    /// <summary>True for the two momentary mouse codes (the wheel); every other binding is not momentary.</summary>
     [JsonIgnore]
-    public bool IsMomentary => Kind == InputKind.Mouse && Code is 6 or 7;
+    public bool IsMomentary => Kind == InputKind.Mouse && Code is (int)MouseCode.WheelUp or (int)MouseCode.WheelDown;
 
     /// <summary>True when this is a well-formed binding (keyboard/mouse with a usable code); rejects
     /// every other kind and an unknown mouse code.</summary>

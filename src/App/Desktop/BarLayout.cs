@@ -156,7 +156,7 @@ public readonly struct BarLayout : IEquatable<BarLayout>
 
     public override bool Equals(object obj)
     {
-        return obj is BarLayout && Equals((BarLayout)obj);
+        return obj is BarLayout other && Equals(other);
     }
 
     /// <summary>

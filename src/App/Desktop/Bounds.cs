@@ -123,7 +123,7 @@ public readonly struct Bounds : IEquatable<Bounds>
 
     public override bool Equals(object obj)
     {
-        return obj is Bounds && Equals((Bounds)obj);
+        return obj is Bounds other && Equals(other);
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ public readonly struct Circle : IEquatable<Circle>
 
     public override bool Equals(object obj)
     {
-        return obj is Circle && Equals((Circle)obj);
+        return obj is Circle other && Equals(other);
     }
 
     /// <summary>

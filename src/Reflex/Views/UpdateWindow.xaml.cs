@@ -49,7 +49,7 @@ public partial class UpdateWindow : Window
         ReleaseTitle.Text = "Update " + AppInfo.TrimVersion(release.Version);
         // A null or empty notes list falls back to a single generic line. At most 12 lines are
         // shown.
-        var notes = release.Notes is { Length: > 0 } n ? release.Notes : ["Improvements and fixes"];
+        var notes = release.Notes is { Length: > 0 } ? release.Notes : ["Improvements and fixes"];
         ReleaseNotes.Text = string.Join("\n", notes.Take(12).Select(n => "• " + n));
         ReleasePanel.Visibility = Visibility.Visible;
 

@@ -154,13 +154,9 @@ public static class ForegroundApp
 
     public static string? GetForegroundName()
     {
-        IntPtr window;
-        uint pid;
-        string name;
-        bool allowed;
         try
         {
-            window = NativeMethods.GetForegroundWindow();
+            var window = NativeMethods.GetForegroundWindow();
             if (window == IntPtr.Zero)
                 return null;
             lock (NameGate)
@@ -169,8 +165,8 @@ public static class ForegroundApp
                 if (window == LastNameWindow)
                     return LastNameAllowed ? LastName : null;
 
-                NativeMethods.GetWindowThreadProcessId(window, out pid);
-                name = StringTable.GetCachedString63();
+                NativeMethods.GetWindowThreadProcessId(window, out uint pid);
+                string name = StringTable.GetCachedString63();
                 if (pid != 0 && pid != OwnPid)
                 {
                     try
@@ -183,7 +179,7 @@ public static class ForegroundApp
                 // Known game names are always allowed. Any other name is allowed only if it is in
                 // neither of the other sets, is not the shell window, and is a caption-less window
                 // covering its whole monitor. An empty name is never allowed.
-                allowed = name.Length > 0
+                bool allowed = name.Length > 0
                     && (KnownGames.Contains(name) || (!ChromeApps.Contains(name) && !ShellApps.Contains(name)
                         && window != NativeMethods.GetShellWindow() && CoversMonitor(window)));
                 LastNameWindow = window;
